@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using FishNet.Transporting.UTP;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using GM = SERVER_GameManagementScript;
+
+public class LobbyTests : GameTest
+{
+    private static string Captured(Action act)
+    {
+        var old = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { act(); } finally { Console.SetOut(old); }
+        return log.ToString();
+    }
+
+    [Fact]
+    public void Job01_LobbyStart()
+    {
+        string log = Captured(() => { Manager = GameScene.Build(); Assert.NotNull(Find("OptionsHider")); Frames(1); });
+        Assert.DoesNotContain("Error", log);
+        Assert.Null(Find("OptionsHider"));
+        string name = Find("NameField").GetComponent<TMPro.TMP_InputField>().text;
+        Assert.Matches("^guest-[0-9]+$", name);
+        Assert.InRange(int.Parse(name[6..]), 0, 998);
+    }
+
+    [Fact]
+    public void Job02_Host()
+    {
+        Scene();
+        var host = Find("HostButton").GetComponent<Button>();
+        Type("NameField", "alice");
+        host.onClick.Invoke();
+        Frames(1);
+        string code = Text("CodeDisplay");
+        Assert.Matches("^[A-Z0-9]{6}$", code);
+        Assert.NotNull(Find("CodeDisplayParent"));
+        Assert.True(Manager.ServerManager.Started && Manager.ClientManager.Started);
+        Assert.Equal("alice", Player.nametag.text);
+        var guns = CLIENT_ClientManager.Instance.gunsList;
+        Assert.Equal(guns[0].name, Player.weapon0.name);
+        Assert.Equal(guns[1].GetType(), Player.weapon1.GetType());
+        Assert.Null(Find("HostButton"));
+        Assert.Null(Find("JoinButton"));
+        host.onClick.Invoke();
+        Frames(1);
+        Assert.Equal(code, Text("CodeDisplay"));
+        Assert.Single(GM.Instance.N_Players);
+    }
+
+    [Fact]
+    public void Job03_JoinByCode()
+    {
+        Host();
+        string code = Text("CodeDisplay");
+        var allocation = Manager.GetComponent<FishyUnityTransport>().RelayServerData.AllocationId;
+        foreach (var typed in new[] { code, "unknown", "" })
+        {
+            EngineHost.Reset();
+            Scene();
+            Type("CodeField", typed);
+            Click("JoinButton");
+            Frames(1);
+            Assert.Equal(typed == code, Manager.ClientManager.Started);
+            Assert.False(Manager.ServerManager.Started);
+            Assert.Null(Find("JoinButton"));
+            if (typed == code) Assert.Equal(allocation, Manager.GetComponent<FishyUnityTransport>().RelayServerData.AllocationId);
+        }
+    }
+
+    [Fact]
+    public void Job04_CodeDisplayToggle()
+    {
+        Host();
+        Assert.NotNull(Find("CodeObfuscator"));
+        Click("ToggleCodeButton");
+        Assert.Null(Find("CodeObfuscator"));
+        Click("ToggleCodeButton");
+        Assert.NotNull(Find("CodeObfuscator"));
+    }
+
+    [Fact]
+    public void Job05_WeaponSelect()
+    {
+        Scene();
+        Assert.Null(Find("WeaponSelect"));
+        Type("NameField", "alice");
+        Click("HostButton");
+        Frames(1);
+        var old = Player.weapon0;
+        Click("MainShotgun");
+        Frames(1);
+        Assert.True(old == null);
+        Assert.Equal(3, Player.weapon0ID.Value);
+        Assert.IsType<WEAPON_ShotgunScript>(Player.weapon0);
+        Assert.Equal(CLIENT_ClientManager.Instance.gunsList[1].name, Player.weapon1.name);
+    }
+
+    [Fact]
+    public void Job06_StartGame()
+    {
+        Host();
+        var bob = SecondPlayer();
+        Player.escr.SetHealth(30);
+        bob.escr.SetHealth(40);
+        Frames(2);
+        Assert.Equal(0u, Player.localReconciliationTimeForLocalSimulation);
+        Tap("o");
+        Assert.Equal(GM.GameState.PLAY, GM.Instance.currentGameState.Value);
+        Assert.Equal(100, Player.escr.health.Value);
+        Assert.Equal(100, bob.escr.health.Value);
+        Assert.True(Player._camera.gameObject.activeSelf);
+        Assert.False(bob._camera.gameObject.activeSelf);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Assert.Null(Find("Lobby Camera"));
+        Frames(3);
+        Assert.Equal(3u, Player.localReconciliationTimeForLocalSimulation);
+    }
+
+    [Fact]
+    public void Job07_LobbyCamera()
+    {
+        Host();
+        Frames(59);
+        var cam = Find("Lobby Camera").transform.position;
+        Assert.Equal(20 * Mathf.Cos(0.1f), cam.x, 3);
+        Assert.Equal(20 * Mathf.Sin(0.1f), cam.z, 3);
+        Assert.Equal(8, cam.y, 3);
+        Frames(1);
+        Assert.NotEqual(cam.z, Find("Lobby Camera").transform.position.z);
+    }
+
+    [Fact]
+    public void Job34_StopGame()
+    {
+        Play();
+        CLIENT_ClientManager.Instance.weaponSelectScreen.SetActive(false);
+        GM.Instance.StopGame();
+        Frames(1);
+        Assert.Equal(GM.GameState.LOBBY, GM.Instance.currentGameState.Value);
+        Assert.NotNull(Find("WeaponSelect"));
+        Assert.NotNull(Find("Lobby Camera"));
+        Assert.False(Player._camera.gameObject.activeSelf);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+    }
+
+    [Fact]
+    public void SetWeaponRpc_IgnoresIdsOutsideGunsList()
+    {
+        Host();
+        foreach (int id in new[] { -1, 5 }) Player.setWeapon_RPC(0, id);
+        Player.setWeapon_RPC(2, 3);
+        Assert.Equal(0, Player.weapon0ID.Value);
+        Assert.Equal(1, Player.weapon1ID.Value);
+        Player.setWeapon_RPC(0, 4);
+        Frames(1);
+        Assert.Equal(4, Player.weapon0ID.Value);
+        Assert.Equal("Pistol", Player.weapon0.name);
+    }
+}
