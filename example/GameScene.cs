@@ -15,7 +15,7 @@ public static class GameScene
     public const int Ground = 6, Hitbox = 7, Projectile = 8, PlayerLayer = 9;
     private const int DefaultMask = 1, GroundMask = 1 << Ground, HitboxMask = 1 << Hitbox;
 
-    private static readonly List<GameObject> roots = new List<GameObject>();
+    private static readonly List<GameObject> roots = new List<GameObject>(); // the roots that start active
 
     /// Builds every object with its fields set, then wakes the roots that start active, as a scene load does.
     public static NetworkManager Build()
@@ -124,9 +124,7 @@ public static class GameScene
         gameManager.spawnOnServerStart.Add(Dummy(prefabs));
         gameManager.spawnOnClientStart.Add(Player(prefabs));
 
-        foreach (var root in roots.ToArray())
-            if (root.name != "SettingsMenu" && root.name != "CodeDisplayParent" && root.name != "Prefabs")
-                root.SetActive(true);
+        foreach (var root in roots) root.SetActive(true);
         return manager;
     }
 
@@ -139,7 +137,7 @@ public static class GameScene
         var go = new GameObject(name);
         go.SetActive(false);
         go.transform.position = new Vector3(x, y, z);
-        roots.Add(go);
+        if (active) roots.Add(go);
         return go;
     }
 
