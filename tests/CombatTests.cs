@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -115,18 +114,14 @@ public class CombatTests : GameTest
         Play();
         Frames(5);
         var gun = (WEAPON_BasicGun)Player.weapon();
-        var log = new StringWriter();
-        var stdout = Console.Out;
-        Console.SetOut(log);
         Input.SetMouseButton(0, true);
-        Frames(2);
-        Console.SetOut(stdout);
+        string log = Logged(() => Frames(2));
         Assert.Equal(85f, Dummy.health.Value);
         Assert.Single(All<CLIENT_PRJ_Bullet>());
         Assert.Equal(29, gun.currentAmmo);
         Assert.Equal(-0.6f, gun.spreadLerp.x, 4);
         Assert.Equal(1f, CLIENT_HitMarkerScript.Instance.currentOpacity);
-        Assert.Contains("sound: hit", log.ToString());
+        Assert.Contains("sound: hit", log);
         Frames(4);
         Assert.Equal(29, gun.currentAmmo);
         Frames(1);

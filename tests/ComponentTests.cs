@@ -116,16 +116,8 @@ public class ComponentTests : GameTest
     [Fact]
     public void Job29_TestingScriptPrintsEachPhysicsStep()
     {
-        TextWriter saved = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            new GameObject("Test").AddComponent<testingScript>();
-            Frames(3);
-        }
-        finally { Console.SetOut(saved); }
-        Assert.Equal(string.Concat(Enumerable.Repeat("abababababalaba" + Environment.NewLine, 3)), output.ToString());
+        new GameObject("Test").AddComponent<testingScript>();
+        Assert.Equal(string.Concat(Enumerable.Repeat("abababababalaba" + Environment.NewLine, 3)), Logged(() => Frames(3)));
     }
 
     [Fact]

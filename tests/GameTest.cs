@@ -64,6 +64,16 @@ public abstract class GameTest : IDisposable
         Input.SetKey(key, false);
     }
 
+    /// What act writes to the console (debug lines, sounds).
+    protected static string Logged(Action act)
+    {
+        var old = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { act(); } finally { Console.SetOut(old); }
+        return log.ToString();
+    }
+
     protected static GameObject Find(string name) => GameScene.Find(name);
     protected static void Click(string name) => Find(name).GetComponent<Button>().onClick.Invoke();
     protected static void Type(string name, string text) => Find(name).GetComponent<TMP_InputField>().text = text;

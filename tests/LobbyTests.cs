@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using FishNet.Transporting.UTP;
 using UnityEngine;
 using UnityEngine.UI;
@@ -8,19 +6,10 @@ using GM = SERVER_GameManagementScript;
 
 public class LobbyTests : GameTest
 {
-    private static string Captured(Action act)
-    {
-        var old = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); } finally { Console.SetOut(old); }
-        return log.ToString();
-    }
-
     [Fact]
     public void Job01_LobbyStart()
     {
-        string log = Captured(() => { Manager = GameScene.Build(); Assert.NotNull(Find("OptionsHider")); Frames(1); });
+        string log = Logged(() => { Manager = GameScene.Build(); Assert.NotNull(Find("OptionsHider")); Frames(1); });
         Assert.DoesNotContain("Error", log);
         Assert.Null(Find("OptionsHider"));
         string name = Find("NameField").GetComponent<TMPro.TMP_InputField>().text;

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -207,21 +205,12 @@ public class PlayerStateTests : GameTest
     {
         Scene();
         var s = Get<SERVER_settingsScript>("ServerSettings");
-        var log = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(log);
-        try
-        {
-            s.RevertSettingsToDefault();
-            Assert.Equal(0f, s.sv_moveSpeed.Value);
-            Type("NameField", "alice");
-            Click("HostButton");
-            Frames(1);
-            log.GetStringBuilder().Clear();
-            s.printSVs();
-        }
-        finally { Console.SetOut(console); }
-        Assert.Equal("6\n9\n0.3\n0.98\n0.995\n65\nFalse\n", log.ToString());
+        Assert.Contains("Cannot set server variables from non-server!", Logged(s.RevertSettingsToDefault));
+        Assert.Equal(0f, s.sv_moveSpeed.Value);
+        Type("NameField", "alice");
+        Click("HostButton");
+        Frames(1);
+        Assert.Equal("6\n9\n0.3\n0.98\n0.995\n65\nFalse\n", Logged(s.printSVs));
         Assert.Equal(0.3f, s.sv_maxClientLatency.Value);
     }
 
