@@ -12,6 +12,7 @@ public static class Program
     {
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         var manager = GameScene.Build();
+        EngineHost.RunFrame(); // the scene's first frame runs before any input reaches it
         string line;
         while ((line = Console.ReadLine()) != null)
             Run(line.Trim());

@@ -809,7 +809,7 @@ public class PLAYER_PlayerScript : NetworkBehaviour
         moveDirection = Quaternion.Euler(this.transform.rotation.eulerAngles + new Vector3(0, -90, 0)) * moveDirection;
 
         Vector3 horizontalVelocity = new Vector3(velocity.x, 0, velocity.z);
-        currentSpeed = Vector3.Dot(horizontalVelocity, moveDirection);
+        currentSpeed = Vector3.Dot(horizontalVelocity, moveDirection.normalized);
         float moveSpeed = SERVER_settingsScript.Instance.sv_moveSpeed.Value;
         // Acceleration is capped at moveSpeed/50 per tick and only adds speed along the input
         // direction until the projected speed reaches moveSpeed. With moveSpeed 10 and a current

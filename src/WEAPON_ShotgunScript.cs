@@ -30,10 +30,10 @@ public class WEAPON_ShotgunScript : WEAPON_BasicGun
 
 		for (int i = 0; i < bulletCount; i++)
 		{
-			// Subtracting 0.5 centres each random draw on zero before it is scaled by inaccuracy.
+			// Halving each random draw (-1..1) keeps it centred on zero, within ±inaccuracy/2.
 			spread = initialSpread + new Vector2(
-										 (source.GetSpreadRand() - 0.5f) * inaccuracy,
-										 (source.GetSpreadRand()- 0.5f) * inaccuracy
+										 (source.GetSpreadRand() * 0.5f) * inaccuracy,
+										 (source.GetSpreadRand() * 0.5f) * inaccuracy
 									 );
 
 			// The argument is true for every pellet except the last.

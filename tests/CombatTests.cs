@@ -63,6 +63,20 @@ public class CombatTests : GameTest
         Assert.Equal(100f, p.escr.health.Value);
         Assert.Equal(60, p.escr.S_iframes);
         Assert.Contains(new[] { new Vector3(-6, 2, -6), new Vector3(6, 2, -6), new Vector3(0, 2, -10) }, s => s == p.transform.position);
+        float straight = 0;
+        foreach (string keys in new[] { "w", "wd" }) // top speed, straight then diagonal
+        {
+            foreach (char k in keys) Input.SetKey(k.ToString(), true);
+            for (int i = 0; i < 6; i++)
+            {
+                p.transform.position = new Vector3(0, 1, 0);
+                Frames(50);
+            }
+            foreach (char k in keys) Input.SetKey(k.ToString(), false);
+            float speed = new Vector3(p.velocity.x, 0, p.velocity.z).magnitude;
+            if (straight == 0) straight = speed;
+            else Assert.Equal(straight, speed, straight * 0.01f);
+        }
     }
 
     [Fact]
@@ -160,6 +174,25 @@ public class CombatTests : GameTest
         Assert.Equal(8, ends.Distinct().Count());
         Assert.Equal(5, w.currentAmmo);
         Assert.Equal(17, Player.spreadRandomsPointer);
+        Dummy.pos1 = Dummy.pos2 = new Vector3(-15, 1, 0); // out of the cone
+        Vector2 offset = Vector2.zero; // summed pellet offsets from the aim, in degrees
+        int pellets = 0;
+        for (int shot = 0; shot < 5; shot++)
+        {
+            Frames(40);
+            w.spread = w.spreadLerp = Vector2.zero;
+            Pull();
+            Vector3 from = Player._camera.position;
+            foreach (var b in All<CLIENT_PRJ_Bullet>())
+            {
+                Vector3 d = b.lr.GetPosition(1) - from;
+                if (d.magnitude < 49) continue; // stopped by the shooter's own body on the muzzle ray
+                d = d.normalized;
+                offset += new Vector2(-MathF.Asin(d.y), MathF.Atan2(d.x, d.z)) * Mathf.Rad2Deg - Player.rotation;
+                pellets++;
+            }
+        }
+        Assert.True(pellets > 30 && Mathf.Abs(offset.x) < 1.5f && Mathf.Abs(offset.y) < 1.5f, offset + " over " + pellets);
     }
 
     [Fact]
