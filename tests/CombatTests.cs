@@ -192,6 +192,7 @@ public class CombatTests : GameTest
                 pellets++;
             }
         }
+        offset /= pellets;
         Assert.True(pellets > 30 && Mathf.Abs(offset.x) < 1.5f && Mathf.Abs(offset.y) < 1.5f, offset + " over " + pellets);
     }
 
