@@ -127,25 +127,20 @@ public class ComponentTests : GameTest
         onTrigger.isTrigger = true;
         var onCollision = onTrigger.gameObject.AddComponent<CLIENT_ColliderHelpScript>();
         var box = onTrigger.GetComponent<BoxCollider>();
-        box.isTrigger = true;
         var body = Body<Rigidbody>("Body", 0.5f);
         body.useGravity = false;
         var bodyCollider = body.GetComponent<BoxCollider>();
-        Frames(1);
-        Assert.Equal(new Collider[] { bodyCollider }, onTrigger.colliders);
-        Assert.Empty(onCollision.colliders);
-        body.position = new Vector3(10, 0, 0);
-        Frames(1);
-        Assert.Empty(onTrigger.colliders);
-
-        box.isTrigger = false;
-        body.position = new Vector3(0.5f, 0, 0);
-        Frames(1);
-        Assert.Equal(new Collider[] { bodyCollider }, onCollision.colliders);
-        Assert.Empty(onTrigger.colliders);
-        body.position = new Vector3(10, 0, 0);
-        Frames(1);
-        Assert.Empty(onCollision.colliders);
+        foreach (var (trigger, touched, other) in new[] { (true, onTrigger, onCollision), (false, onCollision, onTrigger) })
+        {
+            box.isTrigger = trigger;
+            body.position = new Vector3(0.5f, 0, 0);
+            Frames(1);
+            Assert.Equal(new Collider[] { bodyCollider }, touched.colliders);
+            Assert.Empty(other.colliders);
+            body.position = new Vector3(10, 0, 0);
+            Frames(1);
+            Assert.Empty(touched.colliders);
+        }
     }
 
     [Fact]
