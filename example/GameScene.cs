@@ -268,7 +268,7 @@ public static class GameScene
     private static SERVER_WeaponScript Burst(GameObject prefabs, GameObject tracer)
     {
         var burst = Gun<WEAPON_GunAlternateModesScript>(prefabs, "Burst", 24, 20, Vector2.zero, tracer, 12, 18);
-        burst.burstFireSettings = new BurstFire { enabled = true, burstLength = 3, burstDelayBetweenBullets = 4, CurrentBurstFireCount = -1 };
+        burst.burstFireSettings = new BurstFire { enabled = true, burstLength = 3, burstDelayBetweenBullets = 4 };
         return burst;
     }
 

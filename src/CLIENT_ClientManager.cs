@@ -49,6 +49,7 @@ public class CLIENT_ClientManager : MonoBehaviour
         //if weapon select determines which window to open (weapon select vs options menu)
         if (SERVER_GameManagementScript.Instance.currentGameState.Value == SERVER_GameManagementScript.GameState.PLAY)
         {
+            weaponSelectScreen.SetActive(false);
             //game controls
             if (Input.GetKeyDown(KeyCode.Escape))
             {

@@ -82,7 +82,7 @@ public class CLIENT_SliderHelperScript : CLIENT_SettingHelperIndividualScript
     public override void setValue(float newValue)
     {
         base.setValue(newValue);
-        // Assumes the default 0.1..10 log range: value 1 maps to 0.5.
-        _slider.value = Mathf.Log10(Value) / 2f + 0.5f;
+        // Same mapping as typed text in LateUpdate: with the default 0.1..10 log range, 1 maps to 0.5.
+        _slider.value = isExponential ? Mathf.Log10(Value / low) / exponentialSliderPower : (Value - low) / (high - low);
     }
 }

@@ -511,7 +511,9 @@ public class PLAYER_PlayerScript : NetworkBehaviour
 
     public override void OnStopNetwork()
     {
-        stopGame();
+        // Another player's object leaving must not unlock this player's cursor.
+        if (IsOwner)
+            stopGame();
     }
 
     public void stopGame()

@@ -36,6 +36,11 @@ public class PROJ_BasicProjectile : MonoBehaviour
     public void Move()
     {
         life--;
+        if (life <= 0)
+        {
+            Destroy(gameObject);
+            return;
+        }
         currentStep++;
 
         checkAhead();

@@ -28,7 +28,7 @@ public class PROJ_GrenadeLauncher_GrenadeScript : PROJ_BasicProjectile
     protected override void OnCollide(Vector3 pos) //Runs when the projectile would be considered destroyed, and within it you should put explosions
     {
         base.OnCollide(pos);
-        if (expended)
+        if (expended || !collisionsEnabled)
             return;
 
         expended = true;

@@ -27,6 +27,8 @@ public class SERVER_colliderForwardScript : NetworkBehaviour
     }
     public bool hasHits()
     {
+        // A collider that is destroyed or disabled inside the trigger sends no exit event.
+        hits.RemoveAll(c => c == null || !c.enabled || !c.gameObject.activeInHierarchy);
         return hits.Count > 0;
     }
 

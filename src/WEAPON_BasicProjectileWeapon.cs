@@ -116,9 +116,7 @@ public class WEAPON_BasicProjectileWeapon : SERVER_WeaponScript
 		var bullet = Instantiate(projectilePrefab, tracerPos.position, transform.rotation)
 			.GetComponent<PROJ_BasicProjectile>();
 		bullet.source = source.escr;
-		bullet.PreStart(
-			(Quaternion.Euler(source.GetTotalRotation()) * Vector3.forward).normalized *
-			source.weapon().GetComponent<WEAPON_BasicProjectileWeapon>().projectileMuzzleVelocity);
+		bullet.PreStart(velocity);
 
 		SFX_MainAudioSource.PlayOneShot(
 			SFX_FireClip,

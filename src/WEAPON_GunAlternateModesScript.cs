@@ -1,5 +1,6 @@
 /*
- * Adds burst fire on top of the basic gun. A trigger pull only arms a countdown of physics steps.
+ * Adds burst fire on top of the basic gun. With burst on, a trigger pull only arms a countdown of
+ * physics steps (with it off, a pull fires one bullet).
  * FixedUpdate then fires one raycast bullet each time the countdown hits a multiple of the delay,
  * with server-side collider rollback around each shot, then adds recoil, sound and the fire
  * particle effect.
@@ -26,6 +27,10 @@ public class WEAPON_GunAlternateModesScript : WEAPON_BasicGun
 			// The countdown is set so bullets land at evenly spaced steps. With burstLength 3 and
 			// a delay of 4, it starts at 8 and fires at 8, 4 and 0.
 			burstFireSettings.CurrentBurstFireCount = (burstFireSettings.burstDelayBetweenBullets) * (burstFireSettings.burstLength-1);
+		}
+		else
+		{
+			fireTheBullet();
 		}
 	}
 
@@ -102,7 +107,7 @@ public class BurstFire:AltMode
 	/// <summary>
 	/// Counts down once per physics step; a negative value means no burst is in progress.
 	/// </summary>
-	public int CurrentBurstFireCount;
+	public int CurrentBurstFireCount = -1;
 
 
 }

@@ -44,6 +44,7 @@ public class WEAPON_ShotgunScript : WEAPON_BasicGun
 		{
 			RollbackManager.Return();
 		}
+		spread = initialSpread;
 
 
 		//offset the spread angles towards the opposite of the cursor to give recoil

@@ -84,25 +84,29 @@ public class networkButtonScript : MonoBehaviour
         {
             multi.SetClientTransport(f);
             CLIENT_ClientManager.Instance.playerName = nameField.text;
+            Task starting = null;
             // The flag makes hosting or joining start only once, even on repeated clicks.
             if (!disableStartButton)
             {
-                createRelay();
+                starting = createRelay();
             }
             disableStartButton = true;
             hideNetworkButtons();
+            showNetworkButtonsIfFailed(starting);
         });
 
         onlineClientButton.onClick.AddListener(() =>
         {
             multi.SetClientTransport(f);
             CLIENT_ClientManager.Instance.playerName = nameField.text;
+            Task starting = null;
             if (!disableStartButton)
             {
-                 joinServer(codeField.text);
+                 starting = joinServer(codeField.text);
             }
             disableStartButton = true;
             hideNetworkButtons();
+            showNetworkButtonsIfFailed(starting);
         });
 
         toggleCodeDisplay.onClick.AddListener(() =>
@@ -170,6 +174,24 @@ public class networkButtonScript : MonoBehaviour
     public void hideNetworkButtons()
     {
         gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// A failed relay allocation or join is logged and brings the buttons back for another try.
+    /// </summary>
+    private async void showNetworkButtonsIfFailed(Task starting)
+    {
+        try
+        {
+            if (starting != null)
+                await starting;
+        }
+        catch (RelayServiceException e)
+        {
+            Debug.LogError(e.Message);
+            disableStartButton = false;
+            gameObject.SetActive(true);
+        }
     }
     
 }

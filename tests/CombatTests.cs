@@ -222,6 +222,15 @@ public class CombatTests : GameTest
             life++;
         }
         Assert.Equal(25, life);
+        Input.SetMouseMovement(0, 20); // up to the pitch limit
+        Frames(41);
+        Pull();
+        g = All<PROJ_GrenadeLauncher_GrenadeScript>().Single();
+        g.gravityScale = 0; // never comes down to hit anything
+        Frames(15 * 240 - 1);
+        Assert.NotNull(All<PROJ_GrenadeLauncher_GrenadeScript>().SingleOrDefault());
+        Frames(1);
+        Assert.Empty(All<PROJ_GrenadeLauncher_GrenadeScript>());
     }
 
     [Fact]
@@ -310,7 +319,7 @@ public class CombatTests : GameTest
         Frames(20);
         w.FireGun();
         Frames(10);
-        Assert.Equal(18, w.currentAmmo);
+        Assert.Equal(17, w.currentAmmo);
         Assert.Equal(-1, b.CurrentBurstFireCount);
     }
 

@@ -52,11 +52,11 @@ public class LobbyTests : GameTest
             EngineHost.Reset();
             Scene();
             Type("CodeField", typed);
-            Click("JoinButton");
-            Frames(1);
+            string log = Logged(() => { Click("JoinButton"); Frames(1); });
             Assert.Equal(typed == code, Manager.ClientManager.Started);
             Assert.False(Manager.ServerManager.Started);
-            Assert.Null(Find("JoinButton"));
+            Assert.Equal(typed == code, Find("JoinButton") == null); // a failed join brings the buttons back
+            Assert.Equal(typed != code, log.Contains("Unknown join code"));
             if (typed == code) Assert.Equal(allocation, Manager.GetComponent<FishyUnityTransport>().RelayServerData.AllocationId);
         }
     }
@@ -108,6 +108,10 @@ public class LobbyTests : GameTest
         Assert.Null(Find("Lobby Camera"));
         Frames(3);
         Assert.Equal(3u, Player.localReconciliationTimeForLocalSimulation);
+        Manager.ServerManager.Despawn(bob.gameObject); // another player leaving keeps this one's game
+        Frames(1);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Assert.True(Player._camera.gameObject.activeSelf);
     }
 
     [Fact]
@@ -127,7 +131,7 @@ public class LobbyTests : GameTest
     public void Job34_StopGame()
     {
         Play();
-        CLIENT_ClientManager.Instance.weaponSelectScreen.SetActive(false);
+        Assert.Null(Find("WeaponSelect"));
         GM.Instance.StopGame();
         Frames(1);
         Assert.Equal(GM.GameState.LOBBY, GM.Instance.currentGameState.Value);

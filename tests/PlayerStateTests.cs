@@ -275,5 +275,9 @@ public class PlayerStateTests : GameTest
         Frames(1);
         Assert.Equal("40", lin._inputField.text);
         Assert.Equal(40f, lin.Value);
+        lin.setValue(75); // a stored value, loaded as the settings menu opens
+        log.setValue(10);
+        Assert.Equal(0.75f, lin._slider.value, 4);
+        Assert.Equal(1 / 3f, log._slider.value, 4);
     }
 }

@@ -100,6 +100,16 @@ namespace FishNet.Managing.Server
                 foreach (var nb in behaviours) nb.OnStartClient();
         }
 
+        /// Runs the stop callbacks of go's spawned network behaviours, then destroys go.
+        public void Despawn(GameObject go)
+        {
+            var behaviours = Engine.Hierarchy(go, false).OfType<FishNet.Object.NetworkBehaviour>().Where(spawned.Contains).ToArray();
+            foreach (var nb in behaviours) nb.OnStopServer();
+            foreach (var nb in behaviours) nb.OnStopNetwork();
+            spawned.RemoveAll(behaviours.Contains);
+            UnityEngine.Object.Destroy(go);
+        }
+
         internal void RaiseConnectionState(NetworkConnection connection, RemoteConnectionState state) =>
             OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(state));
     }
