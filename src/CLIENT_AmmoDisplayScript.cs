@@ -28,7 +28,7 @@ public class CLIENT_AmmoDisplayScript : MonoBehaviour
           updateText(pls.weapon().currentAmmo, pls.weapon().wv_magazineSize);
           // Rotates the ammo icon by reload progress, e.g. 15 of 60 ticks gives 90 degrees; a zero
           // reload speed would divide by zero.
-          image.rectTransform.localRotation = Quaternion.Euler(new Vector3(0, 0, (360f*((float)pls.weapon().reloadDelayTicks/(float)pls.weapon().wv_reloadSpeed))));
+          image.rectTransform.localRotation = Quaternion.Euler(new Vector3(0, 0, (360f*((float)pls.weapon().reloadDelayTicks/pls.weapon().wv_reloadSpeed))));
      }
 
      public void updateWeaponInformation(Sprite newAmmoTypeSprite)

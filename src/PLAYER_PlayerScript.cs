@@ -404,7 +404,7 @@ public class PLAYER_PlayerScript : NetworkBehaviour
     [ServerRpc]
     public void setWeapon_RPC(int slot, int weaponID)
     {
-        if (weaponID < 0 || weaponID >= System.Linq.Enumerable.Count(CLIENT_ClientManager.Instance.gunsList))
+        if (weaponID < 0 || weaponID >= CLIENT_ClientManager.Instance.gunsList.Count)
         {
             return;
         }
@@ -622,7 +622,7 @@ public class PLAYER_PlayerScript : NetworkBehaviour
     {
         if (this.IsOwner)
         {
-            this.UIhealthBar.value = (float)this.escr.health.Value/(float)this.escr.maxHealth;
+            this.UIhealthBar.value = this.escr.health.Value/this.escr.maxHealth;
         }
         if (!IsOwner && SERVER_GameManagementScript.Instance.currentGameState.Value == SERVER_GameManagementScript.GameState.PLAY)
         {

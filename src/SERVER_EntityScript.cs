@@ -164,6 +164,6 @@ public class SERVER_EntityScript : NetworkBehaviour
 
     public void sendDamage(float prev, float next, bool idk) //damage
     {
-        pls.TakeDamage((float)(prev - next) / (float)maxHealth);
+        pls.TakeDamage((prev - next) / maxHealth);
     }
 }

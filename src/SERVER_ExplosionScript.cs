@@ -107,24 +107,23 @@ public class SERVER_ExplosionScript : MonoBehaviour
 
     public static void simulateExplosion(int type, Vector3 projectilePosition, PLAYER_PlayerScript target, SERVER_EntityScript source, bool doDamage, float selfKnockback, float knockback, bool isSource)
     {
-        var ply = target;
         switch (type)
         {
             case 0: //basic generic explosion code (does no positional changing)
-                Vector3 target_adjusted = ply.transform.position - new Vector3(0, ply.transform.localScale.y, 0) - projectilePosition; //semi playerrb.position
+                Vector3 target_adjusted = target.transform.position - new Vector3(0, target.transform.localScale.y, 0) - projectilePosition; //semi playerrb.position
 
-                if (ply.isGrounded())
+                if (target.isGrounded())
                 {
-                    ply.transform.position = new Vector3(0, 0.3f, 0) + ply.transform.position; //0.25f
+                    target.transform.position = new Vector3(0, 0.3f, 0) + target.transform.position; //0.25f
                 }
-                float carriedKnockback = ply.explosiveVelocity.magnitude * 0.6f;
-                ply.explosiveVelocity *= 0.5f;
-                print(ply.explosiveVelocity);
-                ply.explosiveVelocity += target_adjusted.normalized * ((isSource ? selfKnockback : knockback) + carriedKnockback);
-                print(ply.explosiveVelocity);
+                float carriedKnockback = target.explosiveVelocity.magnitude * 0.6f;
+                target.explosiveVelocity *= 0.5f;
+                print(target.explosiveVelocity);
+                target.explosiveVelocity += target_adjusted.normalized * ((isSource ? selfKnockback : knockback) + carriedKnockback);
+                print(target.explosiveVelocity);
                 print(selfKnockback);
 
-                ply.velocity.y *= 0.3f;
+                target.velocity.y *= 0.3f;
                 break;
         }
     }
