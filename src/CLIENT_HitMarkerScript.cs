@@ -40,8 +40,8 @@ public class CLIENT_HitMarkerScript : MonoBehaviour
         for (int i = 0; i < 4; i++)
         {
             // Diagonal signs per index: 0 (1,1), 1 (1,-1), 2 (-1,-1), 3 (-1,1).
-            Vector2 ddirp = new Vector2(i < 2 ? 1 : -1, i == 1 || i == 2 ? -1 : 1);
-            backwardsHitMarkerTransform[i].localPosition = new Vector3(currentPosition * ddirp.x, currentPosition * ddirp.y);
+            Vector2 diagonalSign = new Vector2(i < 2 ? 1 : -1, i == 1 || i == 2 ? -1 : 1);
+            backwardsHitMarkerTransform[i].localPosition = new Vector3(currentPosition * diagonalSign.x, currentPosition * diagonalSign.y);
             _backwardsHitMarkerImage[i].color = new Color(1f,1f,1f, currentOpacity);
         }
 

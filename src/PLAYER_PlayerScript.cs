@@ -681,12 +681,12 @@ public class PLAYER_PlayerScript : NetworkBehaviour
             }
             // Unused bits stay false. SendControls needs exactly 32 entries, because it reads
             // indexes 31 down to 0.
-            bool[] put = new bool[32];
+            bool[] controlBits = new bool[32];
             for (int i = 0; i < inputBits.Count; i++)
             {
-                put[i] = inputBits[i];
+                controlBits[i] = inputBits[i];
             }
-            this.SendControls(put);
+            this.SendControls(controlBits);
             MovementData md = new MovementData(controls, this.GetTotalRotation().x, this.GetTotalRotation().y, base.TimeManager.GetPreciseTick(TickType.LastPacketTick));
             RunInputs(md, ReplicateState.Invalid, Channel.Unreliable);
         }

@@ -162,7 +162,7 @@ public class SERVER_EntityScript : NetworkBehaviour
                 healthBarFill.color = Color.red;
     }
 
-    public void sendDamage(float prev, float next, bool idk) //damage
+    public void sendDamage(float prev, float next, bool asServer) //damage
     {
         pls.TakeDamage((prev - next) / maxHealth);
     }

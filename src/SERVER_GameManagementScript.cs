@@ -97,12 +97,12 @@ public class SERVER_GameManagementScript : NetworkBehaviour
             }
         }
 
-		var a = "KILLS\n";
+		var scoreboardText = "KILLS\n";
 		for (var i = 0; i < N_Players.Count; i++)
 		{
-			a += N_Players[i].Name.Value + " - " + kills[i] + "\n";
+			scoreboardText += N_Players[i].Name.Value + " - " + kills[i] + "\n";
 		}
-		scoreboard.text = a;
+		scoreboard.text = scoreboardText;
 	}
 
     public void S_addKill(PLAYER_PlayerScript player)

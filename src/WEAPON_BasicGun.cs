@@ -97,12 +97,12 @@ public class WEAPON_BasicGun : SERVER_WeaponScript
             return;
         }
         GameObject newBullet = Instantiate(bullet);
-        CLIENT_PRJ_Bullet go = newBullet.GetComponent<CLIENT_PRJ_Bullet>();
+        CLIENT_PRJ_Bullet tracer = newBullet.GetComponent<CLIENT_PRJ_Bullet>();
 
         // source.rotation plus spread, taken as Euler angles, turns forward into the shot
         // direction from the camera.
-        Vector3 roffv = Quaternion.Euler(source.rotation + spread) * Vector3.forward;
-        Ray ray = new Ray(source._camera.position, roffv);
+        Vector3 shotDirection = Quaternion.Euler(source.rotation + spread) * Vector3.forward;
+        Ray ray = new Ray(source._camera.position, shotDirection);
 
         SERVER_EntityScript entity = PerformSingleRaycast(ray, out Vector3 hit, out Collider hitCollider);
 
@@ -129,7 +129,7 @@ public class WEAPON_BasicGun : SERVER_WeaponScript
         {
             syncBullet_RPC(hit, isDuplicate);
         }
-        go.UpdatePositions(tracerPos.position, hit);
+        tracer.UpdatePositions(tracerPos.position, hit);
         // Duplicate shots still draw and sync a tracer but use no ammo.
         if(!isDuplicate)
             currentAmmo--;
@@ -212,8 +212,8 @@ public class WEAPON_BasicGun : SERVER_WeaponScript
             return;
         }
         GameObject newBullet = Instantiate(bullet);
-        CLIENT_PRJ_Bullet go = newBullet.GetComponent<CLIENT_PRJ_Bullet>();
-        go.UpdatePositions(tracerPos.position, hitPos);
+        CLIENT_PRJ_Bullet tracer = newBullet.GetComponent<CLIENT_PRJ_Bullet>();
+        tracer.UpdatePositions(tracerPos.position, hitPos);
         // Observers add only the vertical recoil, without the random sideways part.
         spreadLerp += new Vector2(-wv_spread.y, 0);
         if (!isDupe)
