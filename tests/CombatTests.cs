@@ -24,7 +24,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job08_Movement()
+    public void Movement()
     {
         Play();
         Frames(5);
@@ -80,7 +80,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job09_MouseLook()
+    public void MouseLook()
     {
         PlayerPrefs.SetFloat("xSens", 2);
         Play();
@@ -99,7 +99,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job10_HandSwitch()
+    public void HandSwitch()
     {
         Play();
         var p = Player;
@@ -123,7 +123,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job11_HitscanGun()
+    public void HitscanGun()
     {
         Play();
         Frames(5);
@@ -152,7 +152,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job12_BurstGun()
+    public void BurstGun()
     {
         var w = StartWith<WEAPON_GunAlternateModesScript>("MainBurst");
         Pull();
@@ -165,7 +165,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job13_Shotgun()
+    public void Shotgun()
     {
         var w = StartWith<WEAPON_ShotgunScript>("MainShotgun");
         Pull();
@@ -197,7 +197,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job14_GrenadeLauncher()
+    public void GrenadeLauncher()
     {
         var w = StartWith<WEAPON_BasicProjectileWeapon>("MainLauncher");
         var p = Player;
@@ -234,7 +234,7 @@ public class CombatTests : GameTest
     }
 
     [Fact]
-    public void Job15_Reload()
+    public void Reload()
     {
         Play();
         Frames(5);

@@ -47,7 +47,7 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job27_FirstPersonController()
+    public void FirstPersonControllerMovesJumpsAndLooks()
     {
         var ground = new GameObject("Ground") { layer = 3 };
         ground.AddComponent<BoxCollider>().size = new Vector3(40, 1, 40);
@@ -93,7 +93,7 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job28_DropdownSample()
+    public void DropdownSampleShowsTheSelection()
     {
         var go = new GameObject("Dropdowns");
         var sample = go.AddComponent<DropdownSample>();
@@ -114,14 +114,14 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job29_TestingScriptPrintsEachPhysicsStep()
+    public void TestingScriptPrintsEachPhysicsStep()
     {
         new GameObject("Test").AddComponent<testingScript>();
         Assert.Equal(string.Concat(Enumerable.Repeat("abababababalaba" + Environment.NewLine, 3)), Logged(() => Frames(3)));
     }
 
     [Fact]
-    public void Job30_ColliderHelpScript()
+    public void ColliderHelpScript()
     {
         var onTrigger = Body<CLIENT_ColliderHelpScript>("Helper", 0);
         onTrigger.isTrigger = true;
@@ -144,7 +144,7 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job31_ColliderForwardScript()
+    public void ColliderForwardScript()
     {
         var hitbox = Body<SERVER_colliderForwardScript>("Hitbox", 0);
         hitbox.GetComponent<BoxCollider>().isTrigger = true;
@@ -162,7 +162,7 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job32_TracerLineAndLife()
+    public void TracerLineAndLife()
     {
         var go = new GameObject("Tracer");
         var bullet = go.AddComponent<CLIENT_PRJ_Bullet>();
@@ -177,7 +177,7 @@ public class ComponentTests : GameTest
     }
 
     [Fact]
-    public void Job33_ClientSettingsReads()
+    public void ClientSettingsReads()
     {
         PlayerPrefs.SetFloat("xSens", 2.5f);
         PlayerPrefs.SetFloat("ySens", 0f);

@@ -7,7 +7,7 @@ using GM = SERVER_GameManagementScript;
 public class LobbyTests : GameTest
 {
     [Fact]
-    public void Job01_LobbyStart()
+    public void LobbyStart()
     {
         string log = Logged(() => { Manager = GameScene.Build(); Assert.NotNull(Find("OptionsHider")); Frames(1); });
         Assert.DoesNotContain("Error", log);
@@ -18,7 +18,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job02_Host()
+    public void HostStartsAndShowsItsCode()
     {
         Scene();
         var host = Find("HostButton").GetComponent<Button>();
@@ -42,7 +42,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job03_JoinByCode()
+    public void JoinByCode()
     {
         Host();
         string code = Text("CodeDisplay");
@@ -62,7 +62,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job04_CodeDisplayToggle()
+    public void CodeDisplayToggle()
     {
         Host();
         Assert.NotNull(Find("CodeObfuscator"));
@@ -73,7 +73,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job05_WeaponSelect()
+    public void WeaponSelect()
     {
         Scene();
         Assert.Null(Find("WeaponSelect"));
@@ -90,7 +90,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job06_StartGame()
+    public void StartGame()
     {
         Host();
         var bob = SecondPlayer();
@@ -115,7 +115,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job07_LobbyCamera()
+    public void LobbyCamera()
     {
         Host();
         Frames(59);
@@ -128,7 +128,7 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void Job34_StopGame()
+    public void StopGame()
     {
         Play();
         Assert.Null(Find("WeaponSelect"));

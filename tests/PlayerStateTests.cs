@@ -11,7 +11,7 @@ public class PlayerStateTests : GameTest
     static T Get<T>(string name) => Find(name).GetComponent<T>();
 
     [Fact]
-    public void Job16_DamageDeathRespawn()
+    public void DamageDeathRespawn()
     {
         Play();
         var bob = SecondPlayer("bob");
@@ -53,7 +53,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job17_HealthBars()
+    public void HealthBars()
     {
         Play();
         var d = Dummy;
@@ -71,7 +71,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job18_TargetDummy()
+    public void TargetDummy()
     {
         Host();
         var d = Dummy;
@@ -108,7 +108,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job19_Scoreboard()
+    public void Scoreboard()
     {
         Host("alice");
         Assert.Equal("KILLS\nalice - 0\n", Text("Scoreboard"));
@@ -119,7 +119,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job20_DamageIndicator()
+    public void DamageIndicator()
     {
         Play();
         var image = Get<Image>("DamageIndicator");
@@ -134,7 +134,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job21_HitMarker()
+    public void HitMarker()
     {
         Scene();
         var marker = Get<CLIENT_HitMarkerScript>("HitMarker");
@@ -155,7 +155,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job22_SettingsMenu()
+    public void SettingsMenu()
     {
         Play();
         var menu = CLIENT_ClientManager.Instance.settingsMenu;
@@ -186,7 +186,7 @@ public class PlayerStateTests : GameTest
     static string Field(string name) => Get<TMP_InputField>(name).text;
 
     [Fact]
-    public void Job23_CursorRelock()
+    public void CursorRelock()
     {
         Play();
         Cursor.lockState = CursorLockMode.None;
@@ -201,7 +201,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job24_ServerSettings()
+    public void ServerSettings()
     {
         Scene();
         var s = Get<SERVER_settingsScript>("ServerSettings");
@@ -215,7 +215,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job25_NametagVisibility()
+    public void NametagVisibility()
     {
         Play();
         var bob = SecondPlayer("bob");
@@ -232,7 +232,7 @@ public class PlayerStateTests : GameTest
     }
 
     [Fact]
-    public void Job26_PlayerRoster()
+    public void PlayerRoster()
     {
         Host();
         var players = (Dictionary<int, PlayerData>)typeof(NETWORK_PlayerDataManager)
