@@ -22,9 +22,9 @@ public class CLIENT_ClientSettingsScript : MonoBehaviour
     /// <summary>
     /// Writes 0 for the key whatever value is passed.
     /// </summary>
-    public void ChangeSettings(string characterName, float value)
+    public void ChangeSettings(string symbol, float value)
     {
-        PlayerPrefs.SetFloat(characterName, 0);
+        PlayerPrefs.SetFloat(symbol, 0);
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public class WEAPON_ShotgunScript : WEAPON_BasicGun
 									 );
 
 			// The argument is true for every pellet except the last.
-			FireBulletRaycast(! (i == bulletCount - 1));
+			FireBulletRaycast(i != bulletCount - 1);
 		}
 
 		if (IsServerInitialized)
